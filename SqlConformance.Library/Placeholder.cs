@@ -1,0 +1,1 @@
+namespace SqlConformance.Library { internal static class Placeholder { } }

@@ -1,0 +1,1 @@
+namespace Microsoft.VisualStudio.Shell { internal static class Placeholder { } }

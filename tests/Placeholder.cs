@@ -1,0 +1,8 @@
+namespace Tests
+{
+	public class Placeholder
+	{
+		[Xunit.Fact]
+		public void Runs() { }
+	}
+}
