@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Core.Diagnostics;
 using Core.Monads;
 using Microsoft.VisualStudio.Shell;
 using static Core.Monads.MonadFunctions;
@@ -8,10 +7,8 @@ using static Core.Monads.MonadExtensions;
 using static Microsoft.VisualStudio.Shell.ThreadHelper;
 using Task = System.Threading.Tasks.Task;
 using System.ComponentModel.Design;
-using Core.Numerics;
 using static Core.Monads.TaskExtensions;
 using SqlConformance.Library.SqlContainment;
-using static SqlConformance.Library.SqlContainment.CollectionFunctions;
 
 namespace TSqlCop.Ssms
 {

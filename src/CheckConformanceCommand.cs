@@ -1,6 +1,5 @@
 using System;
 using Core.Monads;
-using Core.Text;
 using Microsoft.VisualStudio.Shell;
 using Core.Collections;
 using SqlConformance.Library.SqlContainment;
@@ -11,8 +10,6 @@ using static Microsoft.VisualStudio.Shell.ThreadHelper;
 using Task = System.Threading.Tasks.Task;
 using static Core.Monads.TaskExtensions;
 using System.ComponentModel.Design;
-using static Core.Diagnostics.LogFunctions;
-using Core.Monads.Result;
 
 namespace TSqlCop.Ssms
 {

@@ -4,6 +4,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using static Microsoft.VisualStudio.Shell.Interop.OLEMSGBUTTON;
 using static Microsoft.VisualStudio.Shell.Interop.OLEMSGDEFBUTTON;
 using static Microsoft.VisualStudio.Shell.Interop.OLEMSGICON;
+using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using static Core.Applications.Async.AsyncFunctions;
 using Core.Monads;

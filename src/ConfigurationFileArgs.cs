@@ -1,7 +1,6 @@
 using System;
 using Core.Computers;
 using Core.Monads;
-using Core.Text;
 
 namespace TSqlCop.Ssms {
 	public class ConfigurationFileArgs : EventArgs {

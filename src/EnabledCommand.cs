@@ -5,7 +5,6 @@ using Core.Monads;
 using Microsoft.VisualStudio.Shell;
 using static Core.Monads.MonadFunctions;
 using static Core.Monads.MonadExtensions;
-using static Core.Diagnostics.LogFunctions;
 using static Microsoft.VisualStudio.Shell.ThreadHelper;
 using Core.Dates;
 using Core.Collections;

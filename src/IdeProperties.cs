@@ -6,7 +6,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using static Core.Monads.MonadFunctions;
 using static Core.Monads.MonadExtensions;
-using static Core.Diagnostics.LogFunctions;
 using Core.Dates;
 using Core.Collections;
 using System.IO;

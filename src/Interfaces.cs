@@ -1,6 +1,5 @@
 using EnvDTE;
 using EnvDTE80;
-using SqlConformance.Library.ActiveSql;
 using SqlConformance.Library.SpellChecking;
 using SqlConformance.Library.SqlConformance;
 using SqlConformance.Library.SqlContainment;

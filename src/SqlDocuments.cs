@@ -42,8 +42,12 @@ namespace TSqlCop.Ssms {
             this.events = events;
             this.documentEvents = documentEvents;
             this.windowEvents = windowEvents;
-            enabled = Settings.Enabled;
+            enabled = Settings.Default.Enabled;
             documents = new Hash<string, SqlDocument>();
+            documentEvents.DocumentOpened += onDocumentOpened;
+            documentEvents.DocumentClosing += onDocumentClosing;
+            documentEvents.DocumentSaved += onDocumentSaved;
+            windowEvents.WindowActivated += onWindowActivated;
         }
 
         public static IResult<SqlDocuments> Create(SqlPackage sqlPackage) => tryTo(() => ((DTE) Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof (Microsoft.VisualStudio.Shell.Interop.SDTE))))
@@ -51,7 +55,9 @@ namespace TSqlCop.Ssms {
                 var events = dte.Events;
                 var documentEvents = events.DocumentEvents;
                 var windowEvents = events.WindowEvents;
-                return new SqlDocuments(dte, events, documentEvents, windowEvents);
+                var sqlDocuments = new SqlDocuments(dte, events, documentEvents, windowEvents) { solution = new SqlNonConformanceSolution(sqlPackage) };
+                sqlPackage.EnabledChanged += sqlDocuments.onEnabledChanged;
+                return sqlDocuments;
             });
 
         public void RaiseEvent<TArgs>(EventHandler<TArgs> eventHandler, TArgs args)

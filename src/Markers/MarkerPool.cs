@@ -1,5 +1,4 @@
 using System;
-using SqlConformance.Library.ActiveSql;
 using SqlConformance.Library.SqlConformance;
 using SqlConformance.Library.SqlContainment;
 using Core.Strings;

@@ -1,4 +1,3 @@
-using SqlConformance.Library.ActiveSql;
 using SqlConformance.Library.SpellChecking;
 using SqlConformance.Library.SqlContainment;
 using SqlConformance.Library.SqlConformance;
