@@ -1,1 +1,0 @@
-namespace SqlConformance.Library { internal static class Placeholder { } }
