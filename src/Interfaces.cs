@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using static Core.Monads.MonadFunctions;
 
 namespace TSqlCop.Ssms

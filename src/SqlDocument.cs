@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Core.Applications.Async;
 using Core.Computers;
 using Core.Dates;

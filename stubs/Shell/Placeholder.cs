@@ -1,1 +1,0 @@
-namespace Microsoft.VisualStudio.Shell { internal static class Placeholder { } }
