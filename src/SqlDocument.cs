@@ -125,7 +125,7 @@ namespace TSqlCop.Ssms
 
         async Task onTextLineChangedAsync(TextChangeArgs args)
         {
-            if (PauseAnalysis) return;
+            if (PauseAnalysis || !Enabled) return;
 
             var textNotChanged = await textNotChangedAfterDelay();
 

@@ -330,6 +330,7 @@ namespace TSqlCop.Ssms {
             foreach(var (key, document) in itemsToRemove) {
                 solution.ClearErrors(document);
                 documents.Remove(key);
+                document.Dispose();
             }
         }
 

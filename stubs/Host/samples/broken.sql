@@ -1,0 +1,2 @@
+-- A query with a syntax error
+SELECT Id FROM Orders WHERE;
