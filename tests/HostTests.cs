@@ -258,7 +258,7 @@ namespace Tests.Host
             open(BROKEN, out var broken);
             var syntax = Array.FindIndex(run("errors"), e => e.Contains(Path.GetFileName(broken))) + 1;
 
-            Assert.Equal(new[] { "status: Incorrect syntax near ';'.", $"caret: {Path.GetFileName(broken)} line 2 column 1" }, run($"navigate {syntax}"));
+            Assert.Equal(new[] { "status: Incorrect syntax near ';'.", $"caret: {Path.GetFileName(broken)} line 2 column 28" }, run($"navigate {syntax}"));
             run("close");
         }
 

@@ -24,6 +24,7 @@ namespace TSqlCop.Host
     {
         private readonly Dictionary<Guid, object> services = new Dictionary<Guid, object>();
         private readonly List<EditorDocument> documents = new List<EditorDocument>();
+        private readonly int poolBaseline;
 
         public Ide(Action<string> show)
         {
@@ -40,6 +41,7 @@ namespace TSqlCop.Host
             services[typeof(SVsStatusbar).GUID] = StatusBar;
             UiThread.Invoke(() => ThreadHelper.JoinableTaskFactory = new JoinableTaskContext().Factory);
             ServiceProvider.GlobalProvider = new ServiceProvider(ComProxy.For<IOleServiceProvider>(this));
+            poolBaseline = busyPoolThreads();
         }
 
         public Action<string> Show { get; }
@@ -74,21 +76,43 @@ namespace TSqlCop.Host
 
         /// <summary>
         /// Waits until the work the add-in started has finished: nothing queued on the UI thread,
-        /// no status bar animation and no call into the IDE for the quiet time.
+        /// no work queued on the pool that has not started (a busy pool starts new work only when
+        /// it adds a thread), no more pool threads at work than when the IDE started (work may call
+        /// nothing for a while, as the first analysis while it is compiled), no status bar animation
+        /// and no call into the IDE for the quiet time.
         /// </summary>
         public bool WaitUntilIdle(TimeSpan quiet, TimeSpan timeout)
         {
             var deadline = DateTime.Now + timeout;
             while (DateTime.Now < deadline)
             {
+                // The pool starts its queued work in order, so once this probe runs, work queued
+                // before it has started.
+                var probe = new ManualResetEventSlim();
+                ThreadPool.QueueUserWorkItem(_ => probe.Set());
+                if (!probe.Wait(timeout))
+                {
+                    break;
+                }
+
                 Thread.Sleep(20);
-                if (UiThread.IsIdle && !StatusBar.IsAnimating && DateTime.Now - ComProxy.LastCall >= quiet && DateTime.Now - UiThread.LastPost >= quiet)
+                if (UiThread.IsIdle && !StatusBar.IsAnimating && busyPoolThreads() <= poolBaseline && DateTime.Now - ComProxy.LastCall >= quiet && DateTime.Now - UiThread.LastPost >= quiet)
                 {
                     return true;
                 }
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Pool threads at work, not counting the calling thread.
+        /// </summary>
+        private static int busyPoolThreads()
+        {
+            ThreadPool.GetAvailableThreads(out var available, out _);
+            ThreadPool.GetMaxThreads(out var maximum, out _);
+            return maximum - available - (Thread.CurrentThread.IsThreadPoolThread ? 1 : 0);
         }
 
         public EditorDocument Open(string fileName)

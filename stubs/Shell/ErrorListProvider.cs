@@ -46,8 +46,8 @@ namespace Microsoft.VisualStudio.Shell
         }
 
         /// <summary>
-        /// Opens the task's document and puts the caret at the beginning of the line before
-        /// task.Line, as the SDK does.
+        /// Opens the task's document and puts the caret at task.Column on the line before task.Line,
+        /// as the add-in's workaround for the SDK expects.
         /// </summary>
         public bool Navigate(Task task, Guid logicalView)
         {
@@ -62,7 +62,7 @@ namespace Microsoft.VisualStudio.Shell
             var textManager = (IVsTextManager)provider.GetService(typeof(SVsTextManager));
             var line = Math.Max(task.Line - 1, 0);
 
-            return textManager.NavigateToLineAndColumn((IVsTextBuffer)docData, ref logicalView, line, 0, line, 0) == VSConstants.S_OK;
+            return textManager.NavigateToLineAndColumn((IVsTextBuffer)docData, ref logicalView, line, task.Column, line, task.Column) == VSConstants.S_OK;
         }
     }
 }
