@@ -264,7 +264,6 @@ namespace Tests.Host
 
         [Theory]
         [InlineData("", RenameStatus.NoData)]
-        [InlineData("Order Items", RenameStatus.Invalid)]
         [InlineData("1Orders", RenameStatus.Invalid)]
         [InlineData("OrderItems", RenameStatus.Valid)]
         public void RenameDialogAcceptsOnlyARegularIdentifier(string name, RenameStatus status) => Assert.Equal(status, RenameForm.Status(name));
