@@ -90,21 +90,18 @@ namespace SqlConformance.Library.SqlConformance
                 ConfigurationFile = (FileName) file, DictionaryFolder = dictionaryFolder
             };
 
-            if (!tryTo(() => File.ReadAllLines(file)).If(out var lines, out var exception))
+            if (!SettingsFile.Read(file).If(out var settings, out var exception))
             {
                 return failure<SqlConformanceConfiguration>(exception);
             }
 
-            foreach (var line in lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
+            foreach (var (line, name, value) in settings)
             {
-                var equals = line.IndexOf('=');
-                if (equals < 0)
+                if (value == null)
                 {
                     return $"'{line}' in {file} is not 'name = value'".Failure<SqlConformanceConfiguration>();
                 }
 
-                var name = line.Substring(0, equals).Trim();
-                var value = line.Substring(equals + 1).Trim();
                 switch (name)
                 {
                     case "checks":

@@ -201,22 +201,19 @@ namespace SqlConformance.Library.SqlContainment
                 return options.Success();
             }
 
-            if (!tryTo(() => File.ReadAllLines(file.FullPath)).If(out var lines, out var exception))
+            if (!SettingsFile.Read(file.FullPath).If(out var settings, out var exception))
             {
                 return failure<SqlScriptGeneratorOptions>(exception);
             }
 
-            foreach (var line in lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
+            foreach (var (_, name, text) in settings)
             {
-                var equals = line.IndexOf('=');
-                var name = equals < 0 ? line : line.Substring(0, equals).Trim();
                 var property = typeof(SqlScriptGeneratorOptions).GetProperty(name);
-                if (equals < 0 || property == null || !property.CanWrite)
+                if (text == null || property == null || !property.CanWrite)
                 {
                     return $"Unknown formatting option '{name}' in {file}".Failure<SqlScriptGeneratorOptions>();
                 }
 
-                var text = line.Substring(equals + 1).Trim();
                 var type = property.PropertyType;
                 var set = tryTo(() =>
                 {
