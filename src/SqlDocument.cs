@@ -793,7 +793,7 @@ namespace TSqlCop.Ssms
                 {
                     lock (textDocument)
                     {
-                        Task.Run(AnalyzeAsync);
+                        Task.Run(refreshAnalysisAsync);
                     }
                 }
             }

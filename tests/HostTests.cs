@@ -141,7 +141,7 @@ namespace Tests.Host
             open(ORDERS, out _);
             run("run Format document");
 
-            Assert.Equal(new[] { "CREATE TABLE order_items (", "    Id       INT NOT NULL,", "    Quantity INT NOT NULL", ");" }, text().Take(4));
+            Assert.Equal(new[] { "-- Orders and their itemz", "CREATE TABLE order_items (", "    Id       INT NOT NULL,", "    Quantity INT NOT NULL", ");" }, text().Take(5));
             run("close");
             open(BROKEN, out var file);
 
@@ -225,7 +225,10 @@ namespace Tests.Host
             open(ORDERS, out var other, "Job10Other");
             try
             {
-                Assert.Contains("marker 1 run 0: Learn \"itemz\"", run("activate " + file, "marker 1 0"));
+                var learned = run("activate " + file, "marker 1 0");
+                Assert.Contains("marker 1 run 0: Learn \"itemz\"", learned);
+                Assert.StartsWith("status: 2 non-conformances; 'Name", learned.Last());
+                Assert.DoesNotContain(errors(file), e => e.Contains("itemz"));
                 Assert.DoesNotContain(run("run Check conformance", "markers"), m => m.Contains("itemz"));
                 run("close");
                 Assert.Contains("marker 1 run 1: Forget \"itemz\"", run("marker 1 1"));

@@ -269,9 +269,9 @@ namespace Tests.Library
             Assert.True(SqlConformanceConfiguration.Nearest((FolderName) folder, new TestLocationProvider(""))
                 .If(out var configuration));
 
-            Assert.True(SqlContainer.FormattedByCount("SELECT a,b FROM t", new SqlConformanceConfiguration(), 3)
+            Assert.True(SqlContainer.FormattedByCount("-- kept\nSELECT a,b FROM t", new SqlConformanceConfiguration(), 3)
                 .If(out var formatted));
-            Assert.StartsWith("SELECT a,\n       b\nFROM   t", formatted.SqlSource.Replace("\r", ""));
+            Assert.StartsWith("-- kept\nSELECT a,\n       b\nFROM   t", formatted.SqlSource.Replace("\r", ""));
 
             Assert.True(SqlContainer.FormattedByCount("SELECT a FROM t", configuration, 3).If(out formatted));
             Assert.StartsWith("select a\nfrom   t", formatted.SqlSource.Replace("\r", ""));

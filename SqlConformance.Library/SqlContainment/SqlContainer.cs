@@ -190,12 +190,12 @@ namespace SqlConformance.Library.SqlContainment
         }
 
         /// <summary>
-        /// The default options, set by the formatting options file's lines "Property = Value" when
-        /// there is one; an unknown property fails, naming it and the file.
+        /// The default options with comments preserved, set by the formatting options file's lines
+        /// "Property = Value" when there is one; an unknown property fails, naming it and the file.
         /// </summary>
         static IResult<SqlScriptGeneratorOptions> generatorOptions(IProvideSqlConformanceConfiguration configuration)
         {
-            var options = new SqlScriptGeneratorOptions();
+            var options = new SqlScriptGeneratorOptions { PreserveComments = true };
             if (!configuration.FormattingOptionsFile.If(out var file))
             {
                 return options.Success();
