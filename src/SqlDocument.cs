@@ -204,7 +204,8 @@ namespace TSqlCop.Ssms
 
             if ((await AnalyzeAsync()).If(out var analysisData, out var anyException))
             {
-                await events.RaiseAnalyzedEventAsync(analysisData, AnalysisElapsed, source.Token);
+                // The analysis may have renamed the document, which disposes the source taken above.
+                await events.RaiseAnalyzedEventAsync(analysisData, AnalysisElapsed, CancellationManager.Source(FileName).Token);
             }
             else
             {
@@ -426,10 +427,6 @@ namespace TSqlCop.Ssms
         /// </summary>
         async Task<ICompletion<AnalysisData>> analyzeAsync()
         {
-            // The source is taken under the old name before any rename, so a cancel made through
-            // the new name does not reach this run.
-            var source = CancellationManager.Source(FileName);
-
             MarkerPool.DeallocateMarkersForSqlDocument(this);
             UpdateVersion();
 
@@ -442,6 +439,9 @@ namespace TSqlCop.Ssms
             }
 
             FileName = document.FullName;
+            // The source is taken after any rename, so a cancel made through the new name reaches
+            // this run.
+            var source = CancellationManager.Source(FileName);
 
             if ((await getAnalysisDataAsync(none<Segment>(), source.Token)).If(out var analysisData,
                 out var anyException))
@@ -505,8 +505,7 @@ namespace TSqlCop.Ssms
         }
 
         /// <summary>
-        /// Synchronous form of analyzeAsync with the same rename handling and syntax-error marking,
-        /// but it keeps the cancellation source under the old name.
+        /// Synchronous form of analyzeAsync with the same rename handling and syntax-error marking.
         /// </summary>
         public IMatched<AnalysisData> Analyze()
         {
@@ -515,6 +514,8 @@ namespace TSqlCop.Ssms
 
             if (FileName != document.FullName)
             {
+                CancellationManager.Dispose(FileName);
+                CancellationManager.Create(document.FullName);
                 analysisDataCache.Move(FileName, document.FullName);
                 FileNameChanged?.Invoke(this, new FileNameChangedArgs(FileName, document.FullName));
             }
@@ -774,8 +775,7 @@ namespace TSqlCop.Ssms
 
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(token);
 
-            await runAsync(Update, token);
-            return Unit.Completed(token);
+            return await runAsync(Update, token);
         }
 
         public string GetText() => Text;

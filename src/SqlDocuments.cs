@@ -96,9 +96,10 @@ namespace TSqlCop.Ssms {
 
         public async Task RaiseRepairedEventAsync(AnalysisData analysisData, TimeSpan elapsed, CancellationToken token)
         {
-            // The synchronous raise runs on a thread-pool thread, so the error-list refresh and
-            // the Repaired handlers do not run on the UI thread here.
-            await Task.Run(() => RaiseRepairedEvent(analysisData, elapsed), token);
+            // The error-list refresh and the Repaired handlers must run on the UI thread, so the
+            // method switches before the synchronous raise.
+            await Microsoft.VisualStudio.Shell.ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(token);
+            RaiseRepairedEvent(analysisData, elapsed);
         }
 
         public event EventHandler<AnalysisArgs> Analyzed;
@@ -329,6 +330,7 @@ namespace TSqlCop.Ssms {
             var itemsToRemove = documents.Where(i => !i.Value.IsOpen).ToArray();
             foreach(var (key, document) in itemsToRemove) {
                 solution.ClearErrors(document);
+                MarkerPool.DeallocateMarkersForSqlDocument(document);
                 documents.Remove(key);
                 document.Dispose();
             }

@@ -182,9 +182,10 @@ namespace TSqlCop.Ssms
         {
             // CreateSubKey opens the key if it exists and creates it otherwise. The path is
             // Packages\{package guid} under the user registry root.
-            var newKey = UserRegistryRoot.CreateSubKey(@"Packages\{" + PACKAGE_GUID_STRING + "}");
-
-            newKey.SetValue("SkipLoading", 1);
+            using (var newKey = UserRegistryRoot.CreateSubKey(@"Packages\{" + PACKAGE_GUID_STRING + "}"))
+            {
+                newKey.SetValue("SkipLoading", 1);
+            }
         }
 
         private void displayAnalysisData(AnalysisData analysisData)

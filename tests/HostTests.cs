@@ -210,6 +210,7 @@ namespace Tests.Host
             Assert.StartsWith("-- checked", File.ReadAllLines(file)[3]);
             var savedAs = run("saveas " + newFile);
             Assert.StartsWith("status: 3 non-conformances", savedAs.Last());
+            Assert.Equal(3, run("markers").Length);
             Assert.StartsWith("status: Updated statement at line 5 | ", run("type 5 55 0").Last());
             Assert.Empty(errors(file));
             Assert.Equal(3, errors(newFile).Length);

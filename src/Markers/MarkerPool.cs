@@ -78,10 +78,11 @@ namespace TSqlCop.Ssms.Markers
         private static async Task<ICompletion<Marker>> allocateMarkerAsync(SqlDocument sqlDocument,
             Segment segment, Func<Marker> func, string message, CancellationToken token)
         {
-            // Takes a lock tied to the token, not the static locker used by the synchronous path,
-            // so the two paths do not exclude each other.
+            // Takes the lock tied to the token, then the static locker used by the synchronous path,
+            // so the two paths exclude each other.
             using (await token.asyncLock())
-                return addMarker(func, sqlDocument, segment, message).Completion();
+                lock (locker)
+                    return addMarker(func, sqlDocument, segment, message).Completion();
         }
 
         /// <summary>
@@ -89,31 +90,36 @@ namespace TSqlCop.Ssms.Markers
         /// </summary>
         public static void RemoveMarker(SqlDocument sqlDocument, Segment segment)
         {
-            // This removal does not take the locker.
-            if (markers.If(sqlDocument.MarkerKey, out var segmentMarkers,
-                null) && segmentMarkers.If(segment, out var marker, null))
+            lock (locker)
             {
-                // The entry leaves the map before invalidation, so a later request for the same
-                // segment creates a fresh marker.
-                segmentMarkers.Remove(segment);
-                marker.Invalidate();
+                if (markers.If(sqlDocument.MarkerKey, out var segmentMarkers,
+                    null) && segmentMarkers.If(segment, out var marker, null))
+                {
+                    // The entry leaves the map before invalidation, so a later request for the same
+                    // segment creates a fresh marker.
+                    segmentMarkers.Remove(segment);
+                    marker.Invalidate();
+                }
             }
         }
 
         public static void RemoveMarkers(SqlDocument sqlDocument, Segment segment)
         {
             var key = sqlDocument.MarkerKey;
-            if (markers.If(key, out var segmentMarkers, null))
+            lock (locker)
             {
-                // Keys are copied to an array first because removing entries while enumerating the
-                // live key collection would break the enumeration.
-                var keysToRemove = segmentMarkers.Keys.Where(segment.Contains).ToArray();
-                foreach (var keyToRemove in keysToRemove)
+                if (markers.If(key, out var segmentMarkers, null))
                 {
-                    // Removes every marker whose segment lies inside the given segment, for
-                    // example all marks in an edited span.
-                    segmentMarkers[keyToRemove].Invalidate();
-                    segmentMarkers.Remove(keyToRemove);
+                    // Keys are copied to an array first because removing entries while enumerating the
+                    // live key collection would break the enumeration.
+                    var keysToRemove = segmentMarkers.Keys.Where(segment.Contains).ToArray();
+                    foreach (var keyToRemove in keysToRemove)
+                    {
+                        // Removes every marker whose segment lies inside the given segment, for
+                        // example all marks in an edited span.
+                        segmentMarkers[keyToRemove].Invalidate();
+                        segmentMarkers.Remove(keyToRemove);
+                    }
                 }
             }
         }

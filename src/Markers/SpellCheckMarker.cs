@@ -52,7 +52,13 @@ namespace TSqlCop.Ssms.Markers
         public override string Message
         {
             get => misspelledWord;
-            set => misspelledWord.Text = value;
+            set
+            {
+                // Suggestions cached for another word don't fit the new one.
+                if (value != Message)
+                    anySuggestions = none<List<string>>();
+                misspelledWord.Text = value;
+            }
         }
 
         public override int GetTipText(IVsTextMarker pMarker, string[] pbstrText = null)
