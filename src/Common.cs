@@ -1,4 +1,5 @@
 using System;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using static Microsoft.VisualStudio.Shell.Interop.OLEMSGBUTTON;
@@ -33,9 +34,8 @@ namespace TSqlCop.Ssms {
 
 
 				var textManager = (IVsTextManager)Package.GetGlobalService(typeof(SVsTextManager));
-				// A result of 0 is S_OK. Both the active view and its buffer must succeed, or a
-				// failure is returned.
-				if (textManager.GetActiveView(1, null, out var view) == 0 && view.GetBuffer(out var buffer) == 0)
+				// Both the active view and its buffer must succeed, or a failure is returned.
+				if (textManager.GetActiveView(1, null, out var view) == VSConstants.S_OK && view.GetBuffer(out var buffer) == VSConstants.S_OK)
 					return buffer.Success();
 				return "Couldn't retrieve buffer".Failure<IVsTextLines>();
 
@@ -59,7 +59,7 @@ namespace TSqlCop.Ssms {
 
 
 				var textManager = (IVsTextManager)Package.GetGlobalService(typeof(SVsTextManager));
-				if (textManager.GetActiveView(1, null, out var view) == 0 && view.GetBuffer(out var buffer) == 0)
+				if (textManager.GetActiveView(1, null, out var view) == VSConstants.S_OK && view.GetBuffer(out var buffer) == VSConstants.S_OK)
 					return buffer.Completed(t);
 				// A missing view or buffer gives an interrupted result here, not a failure.
 				return "Couldn't retrieve buffer".Interrupted<IVsTextLines>();

@@ -2,6 +2,7 @@ using System;
 using Core.Computers;
 using Core.Monads;
 using EnvDTE;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using static Core.Monads.MonadFunctions;
@@ -29,10 +30,10 @@ namespace TSqlCop.Ssms {
             dte=(DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(DTE));
         }
         /// <summary>
-        /// A result of 0 is S_OK. Any other code gives no value, and the cast runs only on success.
+        /// Any code other than S_OK gives no value, and the cast runs only on success.
         /// </summary>
         static IMaybe<T> getPropertyValue<T>(int property) {
-            return maybe<T>(shell.GetProperty(property, out var value)==0, ()=>(T)value);
+            return maybe<T>(shell.GetProperty(property, out var value)==VSConstants.S_OK, ()=>(T)value);
         }
         /// <summary>
         /// With no registry root the text is "?", so both IsVisualStudio and IsSsms give false.
@@ -40,17 +41,17 @@ namespace TSqlCop.Ssms {
         public static bool IsVisualStudio => RegistryRoot.Required("?").Contains("VisualStudio");
         public static bool IsSsms => RegistryRoot.Required("?").Contains("Management");
 
-        public static IMaybe<string> InstallDirectory => getPropertyValue<string>(-9007);
+        public static IMaybe<string> InstallDirectory => getPropertyValue<string>((int)__VSSPROPID.VSSPROPID_InstallDirectory);
 
-        public static IMaybe<string> RegistryRoot => getPropertyValue<string>(-9002);
+        public static IMaybe<string> RegistryRoot => getPropertyValue<string>((int)__VSSPROPID.VSSPROPID_VirtualRegistryRoot);
 
-        public static IMaybe<string> VisualStudioProjectDirectory => getPropertyValue<string>(-9030);
+        public static IMaybe<string> VisualStudioProjectDirectory => getPropertyValue<string>((int)__VSSPROPID.VSSPROPID_VisualStudioProjDir);
 
-        public static IMaybe<string> VisualStudioUserDirectory => getPropertyValue<string>(-9037);
+        public static IMaybe<string> VisualStudioUserDirectory => getPropertyValue<string>((int)__VSSPROPID2.VSSPROPID_VisualStudioDir);
 
-        public static IMaybe<bool> ShellInitialized => getPropertyValue<bool>(-9053);
+        public static IMaybe<bool> ShellInitialized => getPropertyValue<bool>((int)__VSSPROPID4.VSSPROPID_ShellInitialized);
 
-        public static IMaybe<string> LocalAppDataDirectory => getPropertyValue<string>(-9055);
+        public static IMaybe<string> LocalAppDataDirectory => getPropertyValue<string>((int)__VSSPROPID4.VSSPROPID_LocalAppDataDir);
         public static IMaybe<string> SsmsExtensionDirectory=> InstallDirectory.Map(id=>Path.Combine(id, @"Extensions\TSqlCop"));
         public static IMaybe<string> VisualStudioExtensionDirectory=> InstallDirectory.Map(id=>Path.Combine(id, @"Extensions\Enterprise\TSqlCop"));
         /// <summary>

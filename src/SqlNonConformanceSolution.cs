@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Core.Applications.Async;
 using Core.Monads;
-using Core.Strings;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -228,7 +227,7 @@ namespace TSqlCop.Ssms
             var errorTask = new ErrorTask
             {
                 ErrorCategory = TaskErrorCategory.Error,
-                Category = (TaskCategory)10,
+                Category = TaskCategory.BuildCompile,
                 Text = nonConformance.Message,
                 Document = document.FileName,
                 Line = nonConformance.Segment.Line + INITIAL_LINE_OFFSET,
@@ -266,7 +265,7 @@ namespace TSqlCop.Ssms
             var errorTask = new ErrorTask
             {
                 ErrorCategory = TaskErrorCategory.Error,
-                Category = (TaskCategory)10,
+                Category = TaskCategory.BuildCompile,
                 Text = sqlSyntaxException.Message,
                 Document = document.FileName,
                 Line = sqlSyntaxException.Line + INITIAL_LINE_OFFSET,
@@ -287,7 +286,7 @@ namespace TSqlCop.Ssms
                 errorTask.Line += 1;
                 // This goes through the provider's own navigation, unlike the conformance handler,
                 // which opens the document directly.
-                errorListProvider.Navigate(errorTask, "{FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF}".ToGuid());
+                errorListProvider.Navigate(errorTask, LOGVIEWID_Any);
                 // Restored so the stored and displayed line stays zero-based.
                 errorTask.Line -= 1;
 

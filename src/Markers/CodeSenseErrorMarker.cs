@@ -22,7 +22,7 @@ namespace TSqlCop.Ssms.Markers
             Segment = segment;
         }
 
-        public override int MarkerType => 5;
+        public override int MarkerType => (int)MARKERTYPE.MARKER_CODESENSE_ERROR;
 
         public override Segment Segment { get; }
 

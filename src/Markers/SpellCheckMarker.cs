@@ -4,6 +4,7 @@ using SqlConformance.Library.SqlConformance;
 using SqlConformance.Library.SqlContainment;
 using SqlConformance.Library.SpellChecking;
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Core.Monads;
@@ -47,7 +48,7 @@ namespace TSqlCop.Ssms.Markers
         /// <summary>
         /// Editor marker type number used for spelling marks.
         /// </summary>
-        public override int MarkerType => 6;
+        public override int MarkerType => (int)MARKERTYPE.MARKER_OTHER_ERROR;
         public override Segment Segment { get; }
         public override string Message
         {
@@ -98,16 +99,14 @@ namespace TSqlCop.Ssms.Markers
             }
             else
             {
-                // Flags marking the command as supported and enabled.
-                var enableMarkerCommand = 3u;
-                if (anySuggestions.If(out var suggestions_))
+                if (anySuggestions.If(out var suggestions))
                 {
                     // An index past the list leaves the text unset, which ends the menu.
-                    if (iItem > (suggestions_.Count - 1))
+                    if (iItem > (suggestions.Count - 1))
                         return VSConstants.S_OK;
 
-                    pbstrText[0] = suggestions_[iItem];
-                    pcmdf[0] = enableMarkerCommand;
+                    pbstrText[0] = suggestions[iItem];
+                    pcmdf[0] = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
                 }
 
                 return VSConstants.S_OK;

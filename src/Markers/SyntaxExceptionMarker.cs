@@ -31,7 +31,7 @@ namespace TSqlCop.Ssms.Markers
         /// <summary>
         /// Editor marker type number used for syntax error marks.
         /// </summary>
-        public override int MarkerType => 4;
+        public override int MarkerType => (int)MARKERTYPE.MARKER_SYNTAXERROR;
         public override Segment Segment { get; }
 
         public override string Message
