@@ -34,8 +34,7 @@ namespace TSqlCop.Ssms {
             this.commandSet = commandSet;
             this.commandIdIncrement = commandIdIncrement;
             commands = new List<BaseCommand<TPackage>>();
-            // The cast is already assured by the generic constraint.
-            commandService = ((IProvidesOleMenuCommandService)package).GetOleMenuCommandService();
+            commandService = package.GetOleMenuCommandService();
             commandId = 0x100;
 
         }

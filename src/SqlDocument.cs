@@ -306,8 +306,7 @@ namespace TSqlCop.Ssms
             get
             {
                 var editPoint = textDocument.StartPoint.CreateEditPoint();
-                var text = editPoint.GetText(textDocument.EndPoint);
-                return text;
+                return editPoint.GetText(textDocument.EndPoint);
             }
         }
 
@@ -401,7 +400,7 @@ namespace TSqlCop.Ssms
         async Task<ICompletion<AnalysisData>> getAnalysisDataAsync(AsyncSqlContainer sqlContainer,
             CancellationToken token) =>
             await (from statements in sqlContainer.CheckConformanceAsync(token)
-                from nonConformanceMarkers in NonConformanceMarkers.CreateAsync((SqlContainer) sqlContainer, this, token)
+                from nonConformanceMarkers in NonConformanceMarkers.CreateAsync(sqlContainer, this, token)
                 from nonConformances in nonConformanceMarkers.CreateMarkersAsync(token)
                 select new AnalysisData(sqlContainer, this, nonConformanceMarkers, statements));
 
@@ -415,7 +414,7 @@ namespace TSqlCop.Ssms
             Segment statementSegment, CancellationToken token) =>
             await (from statement in sqlContainer.CheckStatementConformanceAsync(statementSegment, token)
                 from nonConformanceMarkers in NonConformanceMarkers.CreateAsync(
-                    ((SqlContainer) sqlContainer).NonConformances, this, ((SqlContainer) sqlContainer).Configuration,
+                    (sqlContainer).NonConformances, this, (sqlContainer).Configuration,
                     token)
                 from nonConformances in nonConformanceMarkers.CreateMarkersAsync(token)
                 select new AnalysisData(sqlContainer, this, nonConformanceMarkers, new Statements(statement)));
@@ -482,7 +481,7 @@ namespace TSqlCop.Ssms
                     // The script cannot be analyzed, but a container is built again so the syntax
                     // errors can be marked at their positions.
                     var markersCompletion = await (from sqlContainer in getSqlContainerAsync(none<Segment>(), source.Token)
-                        from asyncMarkers in NonConformanceMarkers.CreateAsync((SqlContainer) sqlContainer, this,
+                        from asyncMarkers in NonConformanceMarkers.CreateAsync(sqlContainer, this,
                             source.Token)
                         from unit in asyncMarkers.MarkExceptionAsync(sqlSyntaxExceptions, source.Token)
                         select asyncMarkers);
@@ -740,10 +739,9 @@ namespace TSqlCop.Ssms
             var textSelection = textDocument.Selection;
             int line = textSelection.CurrentLine;
             int offset = textSelection.CurrentColumn;
-            var oldText = currentText;
             var newText = slicer.ToString(currentText);
             var editPoint = textDocument.StartPoint.CreateEditPoint();
-            editPoint.ReplaceText(oldText.Length, newText, flags);
+            editPoint.ReplaceText(currentText.Length, newText, flags);
             textDocument.Selection.MoveTo(line, offset);
         }
 
@@ -755,10 +753,9 @@ namespace TSqlCop.Ssms
             var textSelection = textDocument.Selection;
             int line = textSelection.CurrentLine;
             int offset = textSelection.CurrentColumn;
-            var oldText = currentText;
             var newText = slicer.ToStringOrdered(currentText);
             var editPoint = textDocument.StartPoint.CreateEditPoint();
-            editPoint.ReplaceText(oldText.Length, newText, flags);
+            editPoint.ReplaceText(currentText.Length, newText, flags);
             textDocument.Selection.MoveTo(line, offset);
         }
 

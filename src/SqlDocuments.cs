@@ -276,7 +276,7 @@ namespace TSqlCop.Ssms {
         {
             // Closing a document that was never tracked is a no-op. Removing the entry before
             // raising Closing means handlers no longer find it in the collection.
-            if(!documents.If(document.FullName, out var d, (SqlDocument) null))
+            if(!documents.If(document.FullName, out var d, null))
                 return;
             documents.Remove(document.FullName);
             RaiseClosingEvent(d);
@@ -307,7 +307,7 @@ namespace TSqlCop.Ssms {
 
         private void onDocumentSaved(Document document)
         {
-            if(documents.If(document.FullName, out var sqlDocument, (SqlDocument) null))
+            if(documents.If(document.FullName, out var sqlDocument, null))
             {
                 RaiseSavedEvent(sqlDocument);
                 if(sqlDocument.Analyze().If(out var analysisData, out var failure))
@@ -377,7 +377,7 @@ namespace TSqlCop.Ssms {
             if(name.IsEmpty() || !name.EndsWith(".sql"))
                 return;
 
-            if(documents.If(name, out var document, (SqlDocument) null))
+            if(documents.If(name, out var document, null))
             {
                 // An exception stored for focus is raised once when its document gains focus, then
                 // cleared, so returning to the window does not raise it again.

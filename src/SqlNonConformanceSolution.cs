@@ -154,9 +154,7 @@ namespace TSqlCop.Ssms
         /// </summary>
         private static void openDocumentAndNavigateTo(string path, int line, int column)
         {
-            var serviceService = Package.GetGlobalService(typeof(IVsUIShellOpenDocument));
-
-            if (serviceService is IVsUIShellOpenDocument shellOpenDocument)
+            if (Package.GetGlobalService(typeof(IVsUIShellOpenDocument)) is IVsUIShellOpenDocument shellOpenDocument)
             {
                 var logicalView = LOGVIEWID_Any;
 
@@ -246,8 +244,7 @@ namespace TSqlCop.Ssms
 
                 navigateDocument(sender);
 
-                var statusBar = dte.StatusBar;
-                statusBar.Text = nonConformance.Message;
+                dte.StatusBar.Text = nonConformance.Message;
             };
 
             errorListProvider.Tasks.Add(errorTask);
@@ -290,8 +287,7 @@ namespace TSqlCop.Ssms
                 // Restored so the stored and displayed line stays zero-based.
                 errorTask.Line -= 1;
 
-                var statusBar = dte.StatusBar;
-                statusBar.Text = sqlSyntaxException.Message;
+                dte.StatusBar.Text = sqlSyntaxException.Message;
             };
 
             errorListProvider.Tasks.Add(errorTask);
