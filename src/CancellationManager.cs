@@ -32,8 +32,7 @@ namespace TSqlCop.Ssms {
                             .IfThen(oldSource => oldSource.Dispose());
 
         /// <summary>
-        /// An unknown file name gets a new source. The true argument appears to store it for later
-        /// calls.
+        /// An unknown file name gets a new source, which is stored for later calls.
         /// </summary>
         public static CancellationTokenSource Source(string fileName)
           => documentSources.Find(fileName, _ => new CancellationTokenSource(), true);

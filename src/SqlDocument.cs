@@ -738,11 +738,11 @@ namespace TSqlCop.Ssms
         {
             var textSelection = textDocument.Selection;
             int line = textSelection.CurrentLine;
-            int offset = textSelection.CurrentColumn;
+            int column = textSelection.CurrentColumn;
             var newText = slicer.ToString(currentText);
             var editPoint = textDocument.StartPoint.CreateEditPoint();
             editPoint.ReplaceText(currentText.Length, newText, flags);
-            textDocument.Selection.MoveTo(line, offset);
+            textDocument.Selection.MoveTo(line, column);
         }
 
         /// <summary>
@@ -752,11 +752,11 @@ namespace TSqlCop.Ssms
         {
             var textSelection = textDocument.Selection;
             int line = textSelection.CurrentLine;
-            int offset = textSelection.CurrentColumn;
+            int column = textSelection.CurrentColumn;
             var newText = slicer.ToStringOrdered(currentText);
             var editPoint = textDocument.StartPoint.CreateEditPoint();
             editPoint.ReplaceText(currentText.Length, newText, flags);
-            textDocument.Selection.MoveTo(line, offset);
+            textDocument.Selection.MoveTo(line, column);
         }
 
         public async Task<ICompletion<Unit>> UpdateAsync(CancellationToken token)
@@ -802,9 +802,9 @@ namespace TSqlCop.Ssms
         public void UpdateText(string replacement, Segment segment)
         {
             var editPoint = textDocument.StartPoint.CreateEditPoint();
-            segment.Deconstruct(out _, out int index, out int line, out int position);
+            segment.Deconstruct(out _, out int length, out int line, out int position);
             editPoint.MoveToLineAndOffset(line, position);
-            editPoint.ReplaceText(index, replacement, flags);
+            editPoint.ReplaceText(length, replacement, flags);
         }
 
         /// <summary>

@@ -270,19 +270,19 @@ namespace TSqlCop.Ssms {
         /// The activation work is queued to the thread pool, so the editor's event thread returns
         /// at once.
         /// </summary>
-        private void onWindowActivated(Window gotFocus, Window lostFocus) => Run(() => onWindowsActivated(gotFocus));
+        private void onWindowActivated(Window gotFocus, Window lostFocus) => Run(() => windowActivated(gotFocus));
 
         private void onDocumentClosing(Document document)
         {
             // Closing a document that was never tracked is a no-op. Removing the entry before
             // raising Closing means handlers no longer find it in the collection.
-            if(!documents.If(document.FullName, out var d, null))
+            if(!documents.If(document.FullName, out var sqlDocument, null))
                 return;
             documents.Remove(document.FullName);
-            RaiseClosingEvent(d);
+            RaiseClosingEvent(sqlDocument);
             // The document is disposed last so Closing handlers and ClearErrors still see a live
             // document.
-            d.Dispose();
+            sqlDocument.Dispose();
         }
 
         private void onDocumentOpened(Document document)
@@ -369,7 +369,7 @@ namespace TSqlCop.Ssms {
             .Map(o => (Document) o)
             .SelectMany(activeDocument => tryTo(() => documents[activeDocument.FullName]), (activeDocument, document) => document);
 
-        private void onWindowsActivated(Window gotFocus)
+        private void windowActivated(Window gotFocus)
         {
             // A window without a document, such as a tool window, gives an empty name and is
             // ignored.
