@@ -77,7 +77,7 @@ namespace Tests.Host
         static string[] text() => run("text").Select(t => t.Substring(10)).ToArray();
 
         [Fact]
-        public void Job1LoadRegistersTheFiveCommands()
+        public void LoadRegistersTheFiveCommands()
         {
             Assert.Equal(new[]
             {
@@ -87,7 +87,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job2OpeningChecksTheScript()
+        public void OpeningChecksTheScript()
         {
             var opened = open(ORDERS, out var file);
 
@@ -105,7 +105,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job3CheckConformanceMarksFindingsOrTheSyntaxError()
+        public void CheckConformanceMarksFindingsOrTheSyntaxError()
         {
             open(ORDERS, out _);
             Assert.StartsWith("status: 3 non-conformances; 'itemz' | Analysis: ", run("run Check conformance").Last());
@@ -119,7 +119,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job4RepairUpperCasesKeywordsThenChecks()
+        public void RepairUpperCasesKeywordsThenChecks()
         {
             open(ORDERS, out _);
 
@@ -136,7 +136,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job5FormatReplacesTheTextUnlessItHasASyntaxError()
+        public void FormatReplacesTheTextUnlessItHasASyntaxError()
         {
             open(ORDERS, out _);
             run("run Format document");
@@ -151,7 +151,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job6RenameRewritesTheFlaggedNameEverywhere()
+        public void RenameRewritesTheFlaggedNameEverywhere()
         {
             open(ORDERS, out _);
 
@@ -166,7 +166,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job7AutomaticConformanceIsSavedAndClearsOrRechecks()
+        public void AutomaticConformanceIsSavedAndClearsOrRechecks()
         {
             open(ORDERS, out var file);
 
@@ -190,7 +190,7 @@ namespace Tests.Host
             (bool)((ApplicationSettingsBase)Activator.CreateInstance(typeof(SqlPackage).Assembly.GetType("TSqlCop.Ssms.Settings"), true))["Enabled"];
 
         [Fact]
-        public void Job8EditsRecheckTheStatementOrTheScript()
+        public void EditsRecheckTheStatementOrTheScript()
         {
             open(ORDERS, out _);
 
@@ -201,7 +201,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job9SaveSaveAsActivateAndClose()
+        public void SaveSaveAsActivateAndClose()
         {
             open(ORDERS, out var file);
             var newFile = Path.Combine(folder, "saved as.sql");
@@ -220,10 +220,10 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job10SpellingMarkersLearnForgetAndReplace()
+        public void SpellingMarkersLearnForgetAndReplace()
         {
             open(ORDERS, out var file);
-            open(ORDERS, out var other, "Job10Other");
+            open(ORDERS, out var other, "Other");
             try
             {
                 var learned = run("activate " + file, "marker 1 0");
@@ -252,7 +252,7 @@ namespace Tests.Host
         }
 
         [Fact]
-        public void Job11NavigateMovesTheCaretAndShowsTheMessage()
+        public void NavigateMovesTheCaretAndShowsTheMessage()
         {
             open(ORDERS, out var file);
             var select = Array.FindIndex(run("errors"), e => e.Contains(Path.GetFileName(file)) && e.Contains("Keyword")) + 1;
