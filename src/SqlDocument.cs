@@ -414,7 +414,7 @@ namespace TSqlCop.Ssms
             Segment statementSegment, CancellationToken token) =>
             await (from statement in sqlContainer.CheckStatementConformanceAsync(statementSegment, token)
                 from nonConformanceMarkers in NonConformanceMarkers.CreateAsync(
-                    (sqlContainer).NonConformances, this, (sqlContainer).Configuration,
+                    sqlContainer.NonConformances, this, sqlContainer.Configuration,
                     token)
                 from nonConformances in nonConformanceMarkers.CreateMarkersAsync(token)
                 select new AnalysisData(sqlContainer, this, nonConformanceMarkers, new Statements(statement)));
